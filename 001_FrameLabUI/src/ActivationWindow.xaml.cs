@@ -13,6 +13,8 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Threading;
 using FrameLab.UI.Licensing;
+// System.ComponentModel has a LicenseManager of its own.
+using LicenseManager = FrameLab.UI.Licensing.LicenseManager;
 
 namespace FrameLab.UI;
 
