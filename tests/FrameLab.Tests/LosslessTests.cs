@@ -38,8 +38,7 @@ public class LosslessTests
     [Fact]
     public void PrepareCopiesTheChosenInstallAndReportsAMissingOne()
     {
-        var install = TestHome.NewFolder();
-        File.WriteAllText(Path.Combine(install, "Lossless.dll"), "engine " + Guid.NewGuid());
+        var install = TestHome.LosslessFolder;
         File.WriteAllText(Path.Combine(install, "config.ini"), "[lsfg]" + NL);
         if (File.Exists(LosslessInstall.ConfigPath)) File.Delete(LosslessInstall.ConfigPath);
 

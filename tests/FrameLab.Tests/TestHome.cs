@@ -30,6 +30,9 @@ internal static class TestHome
         };
     }
 
+    /// <summary>The tests' Lossless Scaling install: the folder the build puts the stand-in Lossless.dll in.</summary>
+    public static string LosslessFolder => Path.Combine(AppContext.BaseDirectory, "lossless");
+
     /// <summary>A new empty folder inside the temporary home.</summary>
     public static string NewFolder()
     {
