@@ -30,9 +30,9 @@ public sealed class Gauge : FrameworkElement
 
     /// <summary>The track spans 270 degrees, open at the bottom.</summary>
     private const double StartAngle = 135, Sweep = 270;
-    private static readonly Pen Track = Frozen(new Pen(new SolidColorBrush(Color.FromRgb(0x2A, 0x33, 0x38)), 8));
-    private static readonly Pen Fill = Frozen(new Pen(new SolidColorBrush(Color.FromRgb(0x35, 0xB8, 0xB4)), 8)
-        { StartLineCap = PenLineCap.Round, EndLineCap = PenLineCap.Round });
+    private static readonly Pen Track = (Pen)new Pen(new SolidColorBrush(Color.FromRgb(0x2A, 0x33, 0x38)), 8).GetAsFrozen();
+    private static readonly Pen Fill = (Pen)new Pen(new SolidColorBrush(Color.FromRgb(0x35, 0xB8, 0xB4)), 8)
+        { StartLineCap = PenLineCap.Round, EndLineCap = PenLineCap.Round }.GetAsFrozen();
 
     public double Value { get => (double)GetValue(ValueProperty); set => SetValue(ValueProperty, value); }
     public double Maximum { get => (double)GetValue(MaximumProperty); set => SetValue(MaximumProperty, value); }
@@ -67,11 +67,5 @@ public sealed class Gauge : FrameworkElement
         figure.Segments.Add(new ArcSegment(At(StartAngle + sweep), new Size(radius, radius), 0,
             sweep > 180, SweepDirection.Clockwise, true));
         return new PathGeometry(new[] { figure });
-    }
-
-    private static Pen Frozen(Pen pen)
-    {
-        pen.Freeze();
-        return pen;
     }
 }

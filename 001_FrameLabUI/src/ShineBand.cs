@@ -24,12 +24,12 @@ public sealed class ShineBand : FrameworkElement
     private static readonly DependencyProperty OffsetProperty = DependencyProperty.Register(
         "Offset", typeof(double), typeof(ShineBand), new FrameworkPropertyMetadata(-1d, FrameworkPropertyMetadataOptions.AffectsRender));
 
-    private static readonly Brush Band = Frozen(new LinearGradientBrush(new GradientStopCollection
+    private static readonly Brush Band = (Brush)new LinearGradientBrush(new GradientStopCollection
     {
         new(Color.FromArgb(0, 255, 255, 255), 0),
         new(Color.FromArgb(70, 255, 255, 255), 0.5),
         new(Color.FromArgb(0, 255, 255, 255), 1),
-    }, 0));
+    }, 0).GetAsFrozen();
 
     public ShineBand() => IsHitTestVisible = false;
 
@@ -62,11 +62,5 @@ public sealed class ShineBand : FrameworkElement
         dc.PushClip(new RectangleGeometry(new Rect(RenderSize)));
         dc.DrawRectangle(Band, null, new Rect(left, 0, width, ActualHeight));
         dc.Pop();
-    }
-
-    private static Brush Frozen(Brush brush)
-    {
-        brush.Freeze();
-        return brush;
     }
 }
