@@ -83,8 +83,7 @@ public sealed class StoreStub : IDisposable
                 Activate(context);
                 break;
             case ("GET", "/api/framelab/latest") when File.Exists(_latestFile):
-                var latest = JsonSerializer.Deserialize<Latest>(File.ReadAllText(_latestFile), JsonOptions)!;
-                Write(context.Response, 200, new Latest(latest.Version, latest.Url));
+                Write(context.Response, 200, JsonSerializer.Deserialize<Latest>(File.ReadAllText(_latestFile), JsonOptions)!);
                 break;
             default:
                 context.Response.StatusCode = 404;
