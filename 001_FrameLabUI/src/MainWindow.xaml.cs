@@ -967,9 +967,9 @@ namespace FrameLab.UI
             if (Keyboard.Modifiers.HasFlag(ModifierKeys.Alt)) chord.Append("Alt+");
             if (Keyboard.Modifiers.HasFlag(ModifierKeys.Shift)) chord.Append("Shift+");
             if (Keyboard.Modifiers.HasFlag(ModifierKeys.Windows)) chord.Append("Win+");
-            // Without a modifier, only names beginning with F pass: F8 becomes the hotkey, while a
-            // bare 7 or Q is ignored and capture keeps waiting.
-            if (chord.Length == 0 && !name.StartsWith("F", StringComparison.Ordinal)) return; // bare letter or digit
+            // Without a modifier, only the function keys pass: F8 becomes the hotkey, while a
+            // bare 7, Q or F is ignored and capture keeps waiting.
+            if (chord.Length == 0 && key is not (>= Key.F1 and <= Key.F24)) return; // bare letter or digit
             chord.Append(name);
             var hotkey = chord.ToString();
             // The other box is compared case-insensitively; on a match the chord is dropped and

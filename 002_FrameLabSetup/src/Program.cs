@@ -94,8 +94,9 @@ internal static class Program
             Fail("Не удалось удалить FrameLab: " + ex.Message);
             return;
         }
-        Installer.DeleteSelfLater();
         MessageBox.Show("FrameLab удалён.", "Удаление FrameLab", MessageBoxButtons.OK, MessageBoxIcon.Information);
+        // Last of all: the removal waits about two seconds for this process to exit.
+        Installer.DeleteSelfLater();
     }
 
     /// <summary>Asks to close FrameLab until it is closed (true) or the user cancels (false).</summary>
