@@ -114,8 +114,8 @@ public sealed class LosslessController : IDisposable
     /// </summary>
     private bool _sessionOsd;
     /// <summary>
-    /// Ensures repeated status 2 reports start a session only once. It is cleared on status 0 and
-    /// in EndSession.
+    /// Ensures repeated status 2 reports start a session only once. It is cleared on status 0, in
+    /// EndSession and when a settings change restarts an X1 session.
     /// </summary>
     private bool _sessionStarted;
 
@@ -234,6 +234,7 @@ public sealed class LosslessController : IDisposable
             // режим X1: движок не запущен, сессия начинается заново сразу
             var window = _x1Window;
             _x1Window = IntPtr.Zero;
+            _sessionStarted = false;   // при переходе на генерацию статус 2 движка должен начать сессию
             StartSession(window);
             return;
         }
