@@ -596,9 +596,11 @@ public partial class App : WpfApp
         if (previewStateIndex >= 0 && previewStateIndex + 1 < argv.Length)
         {
             // Both values follow one switch, for example "--preview-fps 60 144" gives 60 and 144;
-            // a missing value becomes -1.
-            var fps = Arg("--preview-fps") is { } f ? double.Parse(f, System.Globalization.CultureInfo.InvariantCulture) : -1;
-            var fps2 = Arg("--preview-fps", 2) is { } f2 ? double.Parse(f2, System.Globalization.CultureInfo.InvariantCulture) : -1;
+            // a missing value, or another switch in its place, becomes -1.
+            var fps = double.TryParse(Arg("--preview-fps"), System.Globalization.NumberStyles.Float,
+                System.Globalization.CultureInfo.InvariantCulture, out var f) ? f : -1;
+            var fps2 = double.TryParse(Arg("--preview-fps", 2), System.Globalization.NumberStyles.Float,
+                System.Globalization.CultureInfo.InvariantCulture, out var f2) ? f2 : -1;
             window.ShowPreviewState(argv[previewStateIndex + 1], fps, fps2);
         }
         else if (argv.Any(arg => string.Equals(arg, "--preview-demo", StringComparison.OrdinalIgnoreCase)))
