@@ -1,7 +1,7 @@
 /*
  * Stand-in for FrameLabLimit.exe, FrameLab's frame-limit helper, which sets a game's frame limit
  * through the graphics driver (a device these machines lack). Written from the callers
- * (DriverLimitHost in 001_FrameLabUI/src/DriverLimitHost.cs, App's --check-engine and the Setup):
+ * (DriverLimitHost in FrameLab.UI/DriverLimitHost.cs, App's --check-engine and the Setup):
  * the "driver" here is a file of its own, driver.txt beside the helper, with one "fps exe" line
  * for each limited game. What the helper changes it saves first in driver_restore.txt in the
  * settings folder, and gives back and deletes that file on release or on a restore run, as the

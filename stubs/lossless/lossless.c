@@ -1,6 +1,6 @@
 /*
  * Stand-in for Lossless.dll, the engine library of Lossless Scaling (a host program these machines
- * lack). Written from FrameLab's callers (LosslessEngine.Native in 001_FrameLabUI/src/Lossless.cs),
+ * lack). Written from FrameLab's callers (LosslessEngine.Native in FrameLab.UI/Lossless.cs),
  * not from the product: it captures nothing and generates no frames. It keeps the status callback
  * given to Init and the values given to ApplySettings; Activate on a new window reports status 2
  * (enabled) for it through the callback, on the active window status 0 (the engine's toggle);

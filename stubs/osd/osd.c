@@ -1,7 +1,7 @@
 /*
  * Stand-in for FrameLabOsd.dll, FrameLab's own on-screen counter (a renderer that draws over the
  * game and reads its frame times). Written from the callers (OsdOverlay in
- * 001_FrameLabUI/src/OsdOverlay.cs): it draws nothing and measures nothing. It keeps the text,
+ * FrameLab.UI/OsdOverlay.cs): it draws nothing and measures nothing. It keeps the text,
  * corner, visibility and game it is given, reports no frame readings (-1 for the game, 0 for the
  * output), and its preview writes the scene unchanged to the output file. Strings are UTF-8,
  * exports cdecl, booleans one byte.
