@@ -672,7 +672,7 @@ public partial class App : WpfApp
                 report.AppendLine("вызов в движок: ответ получен (" + (foreground != IntPtr.Zero ? "окно найдено" : "окна нет") + ")");
                 foreach (ProcessModule module in Process.GetCurrentProcess().Modules)
                 {
-                    if (string.Equals(module.ModuleName, "Lossless.dll", StringComparison.OrdinalIgnoreCase))
+                    if (string.Equals(module.ModuleName, LosslessInstall.DllName, StringComparison.OrdinalIgnoreCase))
                         report.AppendLine("загружен из: " + module.FileName);
                 }
             }

@@ -85,11 +85,9 @@ public sealed class LosslessEngine : IDisposable
     {
         // A repeated call returns null at once and leaves the existing session alone.
         if (Initialized) return null;
-        // Available mirrors LosslessInstall.Ready, so Prepare must have succeeded first; the
-        // message text matches LosslessInstall.NotFoundMessage.
+        // Available mirrors LosslessInstall.Ready, so Prepare must have succeeded first.
         if (!Available)
-            return
-                "Не найден Lossless Scaling. FrameLab работает поверх него: установите Lossless Scaling в Steam или укажите папку, куда он установлен";
+            return LosslessInstall.NotFoundMessage;
         // Any exception from loading or calling the library, such as a missing export or a failed
         // load in the resolver, is turned into an error string instead of being thrown.
         try
@@ -106,13 +104,13 @@ public sealed class LosslessEngine : IDisposable
             // On failure Initialized stays false, so a later Init call runs the whole sequence
             // again.
             if (!Native.Init(_callback))
-                return $"Движок Lossless Scaling не запустился (Init)";
+                return "Движок Lossless Scaling не запустился (Init)";
             Initialized = true;
             return null;
         }
         catch (Exception e)
         {
-            return $"Движок Lossless Scaling: " + e.Message;
+            return "Движок Lossless Scaling: " + e.Message;
         }
     }
 

@@ -503,10 +503,10 @@ public sealed class LosslessController : IDisposable
     {
         switch (_engine.Status)
         {
-            case 2:   // генерация идёт
+            case LosslessEngine.StatusEnabled:   // генерация идёт
                 if (!_sessionStarted) OnSessionStarted(_engine.ActiveWindow);
                 break;
-            case 0:   // движок простаивает
+            case LosslessEngine.StatusDisabled:   // движок простаивает
                 // Reset so that the next status 2, for example after a restart, runs
                 // OnSessionStarted again with the new profile.
                 _sessionStarted = false;

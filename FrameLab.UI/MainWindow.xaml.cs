@@ -1134,10 +1134,9 @@ namespace FrameLab.UI
             StatusHint.Text = hint;
             StatusHint.Visibility = hint == "" ? Visibility.Collapsed : Visibility.Visible;
             if (!string.IsNullOrEmpty(status.Error)) warnings.AppendLine("Ошибка: " + status.Error);
-            // Drops the engine error that would repeat the missing-install warning. The comparison
-            // is exact, so it must match the message text word for word.
+            // Drops the engine error that would repeat the missing-install warning.
             if (!string.IsNullOrEmpty(_engineError) &&
-                !(neededInstall && _engineError == "Не найден Lossless Scaling. FrameLab работает поверх него: установите Lossless Scaling в Steam или укажите папку, куда он установлен"))
+                !(neededInstall && _engineError == LosslessInstall.NotFoundMessage))
                 warnings.AppendLine(_engineError);
             ShowWarnings(warnings.ToString().TrimEnd());
         }
