@@ -249,7 +249,7 @@ public partial class App : WpfApp
             // The loop ends when ExitApplication sets _exiting and then sets the event; the thread
             // is a background thread, so it never keeps the process alive.
             while (_showEvent.WaitOne() && !_exiting)
-                Dispatcher.BeginInvoke((System.Action)ShowWindow);
+                Dispatcher.BeginInvoke(ShowWindow);
         }) { IsBackground = true };
         _showListener.Start();
 
@@ -571,12 +571,11 @@ public partial class App : WpfApp
                     new System.Windows.Interop.WindowInteropHelper(window).Handle)
                     ?.AddHook(PreviewSizeHook);
         }
-        var argv = Environment.GetCommandLineArgs();
         // Вкладка выбирается до показа окна.
-        var previewTabIndex = Array.FindIndex(argv, arg => string.Equals(arg, "--preview-tab",
+        var previewTabIndex = Array.FindIndex(args, arg => string.Equals(arg, "--preview-tab",
             StringComparison.OrdinalIgnoreCase));
-        if (previewTabIndex >= 0 && previewTabIndex + 1 < argv.Length
-            && int.TryParse(argv[previewTabIndex + 1], out var previewTab))
+        if (previewTabIndex >= 0 && previewTabIndex + 1 < args.Length
+            && int.TryParse(args[previewTabIndex + 1], out var previewTab))
             new[] { window.TabGeneration, window.TabSmooth, window.TabCapture, window.TabCursor, window.TabSystem }
                 // Out-of-range numbers are clamped: 7 picks the last tab and -2 picks the first.
                 [Math.Clamp(previewTab, 0, 4)].IsChecked = true;
@@ -591,9 +590,9 @@ public partial class App : WpfApp
         {
             window.ProfileList.SelectedIndex = profileIndex;
         }
-        var previewStateIndex = Array.FindIndex(argv, arg => string.Equals(arg, "--preview-state",
+        var previewStateIndex = Array.FindIndex(args, arg => string.Equals(arg, "--preview-state",
             StringComparison.OrdinalIgnoreCase));
-        if (previewStateIndex >= 0 && previewStateIndex + 1 < argv.Length)
+        if (previewStateIndex >= 0 && previewStateIndex + 1 < args.Length)
         {
             // Both values follow one switch, for example "--preview-fps 60 144" gives 60 and 144;
             // a missing value, or another switch in its place, becomes -1.
@@ -601,9 +600,9 @@ public partial class App : WpfApp
                 System.Globalization.CultureInfo.InvariantCulture, out var f) ? f : -1;
             var fps2 = double.TryParse(Arg("--preview-fps", 2), System.Globalization.NumberStyles.Float,
                 System.Globalization.CultureInfo.InvariantCulture, out var f2) ? f2 : -1;
-            window.ShowPreviewState(argv[previewStateIndex + 1], fps, fps2);
+            window.ShowPreviewState(args[previewStateIndex + 1], fps, fps2);
         }
-        else if (argv.Any(arg => string.Equals(arg, "--preview-demo", StringComparison.OrdinalIgnoreCase)))
+        else if (args.Any(arg => string.Equals(arg, "--preview-demo", StringComparison.OrdinalIgnoreCase)))
         {
             window.ShowPreviewState("active");
         }
@@ -623,13 +622,12 @@ public partial class App : WpfApp
                 window.UpdateLayout();
             }
         }
-        var scaleArg = Environment.GetCommandLineArgs();
-        var scaleIndex = Array.FindIndex(scaleArg, arg => string.Equals(arg, "--preview-scale",
+        var scaleIndex = Array.FindIndex(args, arg => string.Equals(arg, "--preview-scale",
             StringComparison.OrdinalIgnoreCase));
         // Accepted only from 1 to 4 with an invariant decimal point; anything else or a missing
         // value gives 1.
-        var scale = scaleIndex >= 0 && scaleIndex + 1 < scaleArg.Length
-            && double.TryParse(scaleArg[scaleIndex + 1], System.Globalization.NumberStyles.Float,
+        var scale = scaleIndex >= 0 && scaleIndex + 1 < args.Length
+            && double.TryParse(args[scaleIndex + 1], System.Globalization.NumberStyles.Float,
                 System.Globalization.CultureInfo.InvariantCulture, out var parsedScale)
             && parsedScale is >= 1 and <= 4 ? parsedScale : 1;
         // Снимок делается, когда окно уже разложено.

@@ -674,7 +674,7 @@ public sealed class LosslessController : IDisposable
         }
     }
 
-    private static bool IsOwnProcess(IntPtr hwnd) => (int)WindowScan.PidOf(hwnd) == Environment.ProcessId;
+    private static bool IsOwnProcess(IntPtr hwnd) => WindowScan.PidOf(hwnd) == Environment.ProcessId;
     private static string ExeNameOf(IntPtr hwnd) => WindowScan.ExeOfWindow(hwnd);
     private static bool IsCapturableWindow(IntPtr hwnd) => WindowScan.IsCapturable(hwnd);
 

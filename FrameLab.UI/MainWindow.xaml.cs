@@ -139,7 +139,7 @@ namespace FrameLab.UI
         /// into it, so matches nested inside matches are returned too. It is lazy, so the tree is
         /// read as the caller enumerates.
         /// </summary>
-        private static System.Collections.Generic.IEnumerable<T> Descendants<T>(DependencyObject root) where T : DependencyObject
+        private static IEnumerable<T> Descendants<T>(DependencyObject root) where T : DependencyObject
         {
             for (int i = 0; i < System.Windows.Media.VisualTreeHelper.GetChildrenCount(root); i++)
             {
@@ -1272,7 +1272,7 @@ namespace FrameLab.UI
         {
             var animation = new DoubleAnimationUsingKeyFrames();
             animation.KeyFrames.Add(new DiscreteDoubleKeyFrame(from, KeyTime.FromTimeSpan(TimeSpan.Zero)));
-            animation.KeyFrames.Add(new System.Windows.Media.Animation.SplineDoubleKeyFrame(to,
+            animation.KeyFrames.Add(new SplineDoubleKeyFrame(to,
                 KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(250)), Motion.EaseOut));
             return animation;
         }
