@@ -124,7 +124,7 @@ internal sealed class GpuMonitor : IDisposable
             int stride = IntPtr.Size + 8 + 8;
             // Sum per (adapter, engine) over all processes. An adapter's load is its
             // busiest engine.
-            var per = new Dictionary<(string Adapter, string Engine), double>();
+            var engines = new Dictionary<(string Adapter, string Engine), double>();
             for (int i = 0; i < itemCount; i++)
             {
                 IntPtr item = buffer + i * stride;
@@ -147,7 +147,7 @@ internal sealed class GpuMonitor : IDisposable
                 // For "pid_7_luid_A_phys_0_eng_2_engtype_Copy" the key is ("A",
                 // "_eng_2_engtype_Copy").
                 var key = (name.Substring(l + 5, p - l - 5), name.Substring(e));
-                per[key] = per.TryGetValue(key, out double cur) ? cur + v : v;
+                engines[key] = engines.TryGetValue(key, out double cur) ? cur + v : v;
             }
 
             string? best = null;
@@ -156,7 +156,7 @@ internal sealed class GpuMonitor : IDisposable
             // Suppose one adapter has two processes at 30 each on one engine, giving 60, and
             // another engine at 20; that adapter scores 60. A second adapter at 45 loses, so Load
             // becomes 60.
-            foreach (var kv in per)
+            foreach (var kv in engines)
             {
                 adapters[kv.Key.Adapter] =
                     adapters.TryGetValue(kv.Key.Adapter, out double cur)

@@ -92,7 +92,7 @@ public sealed class ToastWindow : Window
     /// <summary>
     /// The ratio of the screen height to 1440; it scales both the layout and the top gap in Place.
     /// </summary>
-    private double _k = 1;
+    private double _heightScale = 1;
 
     private static System.Windows.Media.Brush Frozen(Color color)
     {
@@ -228,9 +228,9 @@ public sealed class ToastWindow : Window
     /// </summary>
     private void Fill(string title, string subtitle)
     {
-        bool silent = subtitle == "";
-        double radius = silent ? 14 : 16;
-        double bar = silent ? 32 : 40;
+        bool compact = subtitle == "";
+        double radius = compact ? 14 : 16;
+        double markSize = compact ? 32 : 40;
 
         // Clearing first means a repeat call from Show replaces the tree; the order of adding sets
         // the z-order: outline, panel, inner edge, top rim and progress line.
@@ -251,9 +251,9 @@ public sealed class ToastWindow : Window
         {
             CornerRadius = new CornerRadius(radius),
             Background = card,
-            MinHeight = silent ? 56 : 76,
+            MinHeight = compact ? 56 : 76,
             MaxWidth = 900,
-            Padding = silent ? new Thickness(12, 8, 18, 8) : new Thickness(14, 12, 18, 12),
+            Padding = compact ? new Thickness(12, 8, 18, 8) : new Thickness(14, 12, 18, 12),
         };
         _root.Children.Add(panel);
 
@@ -264,23 +264,23 @@ public sealed class ToastWindow : Window
         row.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new GridLength(14) });
         row.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
 
-        row.Children.Add(Mark(bar, radius: silent ? 8 : 10));
+        row.Children.Add(Mark(markSize, radius: compact ? 8 : 10));
 
         var text = new System.Windows.Controls.StackPanel { VerticalAlignment = System.Windows.VerticalAlignment.Center };
         System.Windows.Controls.Grid.SetColumn(text, 2);
-        int glyphSize = silent ? 20 : 22;
+        int titleSize = compact ? 20 : 22;
         text.Children.Add(new TextBlock
         {
             Text = title,
             FontFamily = Segoe,
             FontWeight = System.Windows.FontWeights.SemiBold,
-            FontSize = glyphSize,
-            LineHeight = glyphSize * 1.15,
+            FontSize = titleSize,
+            LineHeight = titleSize * 1.15,
             LineStackingStrategy = LineStackingStrategy.BlockLineHeight,
             Foreground = TitleInk,
             TextTrimming = TextTrimming.CharacterEllipsis,
         });
-        if (!silent)
+        if (!compact)
         {
             var secondText = new TextBlock
             {
@@ -359,14 +359,14 @@ public sealed class ToastWindow : Window
         glyph.Children.Add(new GeometryDrawing(null,
             new System.Windows.Media.Pen(Frozen(Color.FromRgb(0xFF, 0x99, 0x00)), 1.8),
             new RectangleGeometry(new Rect(11, 13, 17, 12), 2.5, 2.5)));
-        var plan = new DrawingImage(glyph);
-        plan.Freeze();
+        var glyphImage = new DrawingImage(glyph);
+        glyphImage.Freeze();
 
         // The tile is square with side size; the gradient tile, the glyph and a faint edge are
         // stacked in that order.
         var mark = new System.Windows.Controls.Grid { Width = size, Height = size, VerticalAlignment = System.Windows.VerticalAlignment.Center };
         mark.Children.Add(new System.Windows.Controls.Border { CornerRadius = new CornerRadius(radius), Background = tile });
-        mark.Children.Add(new System.Windows.Controls.Image { Source = plan, Stretch = Stretch.Fill });
+        mark.Children.Add(new System.Windows.Controls.Image { Source = glyphImage, Stretch = Stretch.Fill });
         mark.Children.Add(new System.Windows.Controls.Border
         {
             CornerRadius = new CornerRadius(radius),
@@ -382,7 +382,7 @@ public sealed class ToastWindow : Window
     /// </summary>
     private static void AddRuns(TextBlock block, string markup)
     {
-        const char dim = '\u0001', digits = '\u0002', caption = '\u0003', light = '\u0004';
+        const char light = '\u0001', digits = '\u0002', caption = '\u0003', lightMono = '\u0004';
         var part = new StringBuilder();
         // The caption style sets no properties, so that text keeps the block's own font and
         // SubtitleInk.
@@ -399,10 +399,10 @@ public sealed class ToastWindow : Window
                     run.FontWeight = System.Windows.FontWeights.Bold;
                     run.Foreground = DigitsInk;
                     break;
-                case dim:
+                case light:
                     run.Foreground = LightInk;
                     break;
-                case light:
+                case lightMono:
                     run.FontFamily = Consolas;
                     run.FontWeight = System.Windows.FontWeights.Bold;
                     run.Foreground = LightInk;
@@ -413,7 +413,7 @@ public sealed class ToastWindow : Window
         }
         foreach (var character in markup)
         {
-            if (character is dim or digits or caption or light) { Flush(); style = character; }
+            if (character is light or digits or caption or lightMono) { Flush(); style = character; }
             else part.Append(character);
         }
         Flush();
@@ -432,13 +432,14 @@ public sealed class ToastWindow : Window
         var screen = Screen();
         // Масштаб — доля высоты экрана относительно 1440 строк.
         const double reference = 1440;
-        // For example, a 2160-line screen gives a _k of 1.5 and a 1080-line screen gives 0.75.
-        _k = screen.Bounds.Height / reference;
+        // For example, a 2160-line screen gives a _heightScale of 1.5 and a 1080-line screen
+        // gives 0.75.
+        _heightScale = screen.Bounds.Height / reference;
         // Делим на масштаб монитора, чтобы размер плашки в пикселях зависел только от высоты экрана.
         double targetScale = PresentationSource.FromVisual(this)?.CompositionTarget?.TransformToDevice.M11 ?? 1.0;
         // At 150% scaling on a 2160-line screen, _fit is 1.5/1.5 = 1, so the banner comes out 1.5
         // times its reference size in device pixels.
-        _fit.ScaleX = _fit.ScaleY = _k / targetScale;
+        _fit.ScaleX = _fit.ScaleY = _heightScale / targetScale;
     }
 
     /// <summary>
@@ -468,10 +469,10 @@ public sealed class ToastWindow : Window
         int cx = (int)Math.Round(ActualWidth * dpi);
         int x = rect.Left + (rect.Width - cx) / 2;
         // Отступ сверху — доля высоты экрана, а не постоянное число пикселей.
-        double gap = 40.0 * _k;
-        // Subtracting round(_k) cancels the 1-unit shadow margin of _root after scaling, so the
-        // card's visible top edge sits at the gap.
-        int y = rect.Top + (int)Math.Round(gap) - (int)Math.Round(1.0 * _k);
+        double gap = 40.0 * _heightScale;
+        // Subtracting round(_heightScale) cancels the 1-unit shadow margin of _root after
+        // scaling, so the card's visible top edge sits at the gap.
+        int y = rect.Top + (int)Math.Round(gap) - (int)Math.Round(1.0 * _heightScale);
         // HwndTopmost keeps the window above others; the 0 width and height are ignored because of
         // SwpNoSize.
         SetWindowPos(new WindowInteropHelper(this).Handle, HwndTopmost, x, y, 0, 0, SwpNoSize | SwpNoActivate);
