@@ -128,8 +128,8 @@ namespace FrameLab.UI
                         turn.BeginAnimation(RotateTransform.AngleProperty, null);
                     break;
                 default: // "pulse"
-                    foreach (var name2 in new[] { "GlowLo", "GlowHi" })
-                        (EngineButton.Template?.FindName(name2, EngineButton) as FrameworkElement)
+                    foreach (var glow in new[] { "GlowLo", "GlowHi" })
+                        (EngineButton.Template?.FindName(glow, EngineButton) as FrameworkElement)
                             ?.BeginAnimation(OpacityProperty, null);
                     break;
             }
@@ -666,10 +666,10 @@ namespace FrameLab.UI
                 SyncV1.IsChecked = profile.SyncMode == "vsync1";
                 SyncV2.IsChecked = profile.SyncMode == "vsync2";
                 SyncV3.IsChecked = profile.SyncMode == "vsync3";
-                // Each !x == true holds only when that button is unchecked, so this fires when the
-                // stored sync mode matched none of the five; the profile is then shown as Off.
-                if (!SyncOff.IsChecked == true && !SyncStable.IsChecked == true
-                    && !SyncV1.IsChecked == true && !SyncV2.IsChecked == true && !SyncV3.IsChecked == true)
+                // This fires when the stored sync mode matched none of the five; the profile is
+                // then shown as Off.
+                if (SyncOff.IsChecked == false && SyncStable.IsChecked == false
+                    && SyncV1.IsChecked == false && SyncV2.IsChecked == false && SyncV3.IsChecked == false)
                     SyncOff.IsChecked = true;
                 // Any capture value other than dxgi is shown as WGC.
                 CaptureDxgi.IsChecked = profile.CaptureApi == "dxgi";
@@ -1071,12 +1071,12 @@ namespace FrameLab.UI
             // Dot state 0 means not running, 1 running with no active game, 2 active.
             UpdateStatusDot(!status.Running ? 0 : status.Active ? 2 : 1);
             var warnings = new StringBuilder();
-            var neededInstall = !LosslessInstall.Ready;
-            PickLosslessButton.Visibility = neededInstall ? Visibility.Visible : Visibility.Collapsed;
+            var installMissing = !LosslessInstall.Ready;
+            PickLosslessButton.Visibility = installMissing ? Visibility.Visible : Visibility.Collapsed;
             var profileName = SelectedProfile?.Name ?? "";
             string hint = "";
 
-            if (neededInstall)
+            if (installMissing)
             {
                 CockpitTitle.Text = profileName;
                 ShowStatus(null, "Lossless Scaling", "не найден");
@@ -1136,7 +1136,7 @@ namespace FrameLab.UI
             if (!string.IsNullOrEmpty(status.Error)) warnings.AppendLine("Ошибка: " + status.Error);
             // Drops the engine error that would repeat the missing-install warning.
             if (!string.IsNullOrEmpty(_engineError) &&
-                !(neededInstall && _engineError == LosslessInstall.NotFoundMessage))
+                !(installMissing && _engineError == LosslessInstall.NotFoundMessage))
                 warnings.AppendLine(_engineError);
             ShowWarnings(warnings.ToString().TrimEnd());
         }
